@@ -1,0 +1,839 @@
+using HarmonyLib;
+using System;
+using System.Linq;
+using TaleWorlds.Core;
+using TaleWorlds.Engine;
+using TaleWorlds.Library;
+using System.Reflection;
+using TaleWorlds.CampaignSystem;
+using SandBox;
+using TaleWorlds.CampaignSystem.Roster;
+using TaleWorlds.MountAndBlade;
+
+namespace DrasticBattle
+{
+    internal class CombatCalculatorHarmony
+    {
+        public CombatCalculatorHarmony() 
+        {
+        }
+
+        [HarmonyPatch(typeof(MissionCombatMechanicsHelper))]
+        public static class MissionCombatMechanicsHelperPatch
+        {
+            private static MethodInfo MethodSpeedGraphFunction = typeof(MissionCombatMechanicsHelper)
+                    .GetMethod("SpeedGraphFunction", BindingFlags.NonPublic | BindingFlags.Static);
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.ComputeBlowMagnitudeMelee))]
+            private static bool ComputeBlowMagnitudeMeleePrefix(
+            in AttackInformation attackInformation,
+            in AttackCollisionData acd,
+            float momentumRemaining,
+            bool cancelDamage,
+            bool hitWithAnotherBone,
+            StrikeType strikeType,
+            Agent.UsageDirection attackDirection,
+            in MissionWeapon weapon,
+            bool attackerIsDoingPassiveAttack,
+            Vec2 attackerVelocity,
+            Vec2 victimVelocity,
+            out float baseMagnitude,
+            out float specialMagnitude,
+            out float movementSpeedDamageModifier,
+            out int speedBonusInt)
+            {
+                Vec3 attackerAgentCurrentWeaponOffset = attackInformation.AttackerAgentCurrentWeaponOffset;
+                movementSpeedDamageModifier = 0f;
+                speedBonusInt = 0;
+                specialMagnitude = 0f;
+                baseMagnitude = 0f;
+                // Alternative attacks ignore weapon and velocity: magnitude is three times the
+                // remaining momentum.
+                if (acd.IsAlternativeAttack)
+                {
+                    baseMagnitude = 3f * momentumRemaining;
+                    specialMagnitude = baseMagnitude;
+                    return false;
+                }
+                Vec3 weaponBlowDir = acd.WeaponBlowDir;
+                Vec2 v = attackerVelocity - victimVelocity;
+                // Normalize returns the relative speed and makes v a unit vector; num2 then
+                // measures how well the blow direction lines up with the movement.
+                float num = v.Normalize();
+                float num2 = Vec2.DotProduct(weaponBlowDir.AsVec2, v);
+                // Positive alignment gets +0.2 but is capped at 1, so moving into the blow counts
+                // at least 20 percent more, up to full speed. Negative alignment is left as is and
+                // subtracts.
+                if (num2 > 0f)
+                {
+                    num2 += 0.2f;
+                    num2 = MathF.Min(num2, 1f);
+                }
+                float num3 = num * num2;
+                if (weapon.IsEmpty)
+                {
+                    float num4 = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
+                    baseMagnitude = num4 * momentumRemaining * ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.FistFightDamageMultiplier);
+                    specialMagnitude = baseMagnitude;
+                    return false;
+                }
+                float weaponSideSegmentLength = attackerAgentCurrentWeaponOffset.z;
+                WeaponComponentData currentUsageItem = weapon.CurrentUsageItem;
+                float realWeaponLength = currentUsageItem.GetRealWeaponLength() + weaponSideSegmentLength;
+                // Impact point as a share of the real length plus the hand offset, clamped below
+                // at -0.2, so points behind the grip give a small negative share.
+                float num5 = MBMath.ClampFloat(acd.CollisionDistanceOnWeapon, -0.2f, realWeaponLength) / realWeaponLength;
+                BasicCharacterObject attackerAgentCharacter = attackInformation.AttackerAgentCharacter;
+                bool doesAttackerHaveMountAgent = attackInformation.DoesAttackerHaveMountAgent;
+                if (attackerIsDoingPassiveAttack)
+                {
+                    // A passive attack by infantry on infantry does nothing; only mounted
+                    // attackers, mounted victims or mounts get a passive magnitude before the
+                    // damage model adjusts it.
+                    if (!doesAttackerHaveMountAgent && !attackInformation.DoesVictimHaveMountAgent && !attackInformation.IsVictimAgentMount)
+                    {
+                        baseMagnitude = 0f;
+                    }
+                    else
+                    {
+                        baseMagnitude = CombatStatCalculator.CalculateBaseBlowMagnitudeForPassiveUsage(weapon.Item.Weight, num3);
+                    }
+                    baseMagnitude = MissionGameModels.Current.AgentApplyDamageModel.CalculatePassiveAttackDamage(attackerAgentCharacter, in acd, baseMagnitude);
+                }
+                else
+                {
+                    float num4 = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
+                    float num6 = num4;
+                    baseMagnitude = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, num6, num5, num3, doesAttackerHaveMountAgent);
+                    // Speed bonus is only worked out for a positive magnitude past 0.7 of the
+                    // speed graph; the second call with zero speed is the baseline. Example: 30
+                    // with speed and 25 without gives 0.2, shown as 20 percent.
+                    if (baseMagnitude >= 0f && num6 > 0.7f)
+                    {
+                        float num7 = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, num6, num5, 0f, doesAttackerHaveMountAgent);
+                        movementSpeedDamageModifier = ComputeSpeedBonus(baseMagnitude, num7);
+                        speedBonusInt = MathF.Round(100f * movementSpeedDamageModifier);
+                        speedBonusInt = MBMath.ClampInt(speedBonusInt, -1000, 1000);
+                    }
+                }
+                // Thrusts are only scaled up by momentum above 1, never down; swings always scale,
+                // so a swing slowed through an object loses damage.
+                if (strikeType == StrikeType.Thrust)
+                {
+                    if (momentumRemaining > 1f)
+                    {
+                        baseMagnitude *= momentumRemaining;
+                    }
+                }
+                else
+                {
+                    baseMagnitude *= momentumRemaining;
+                }
+                float managedParameterMultiplier = 1f;
+                if (hitWithAnotherBone)
+                {
+                    if (strikeType == StrikeType.Thrust)
+                    {
+                        managedParameterMultiplier = ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ThrustHitWithArmDamageMultiplier);
+                    }
+                    else
+                    {
+                        managedParameterMultiplier = ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.SwingHitWithArmDamageMultiplier);
+                    }
+                }
+                baseMagnitude *= managedParameterMultiplier;
+                if (attackInformation.AttackerAgent != null)
+                {
+                    float weaponDamageMultiplier = MissionGameModels.Current.AgentStatCalculateModel.GetWeaponDamageMultiplier(attackInformation.AttackerAgent, currentUsageItem);
+                    baseMagnitude *= weaponDamageMultiplier;
+                }
+                specialMagnitude = ConvertBaseAttackMagnitude(currentUsageItem, strikeType, baseMagnitude);
+                return false;
+            }
+
+            private static float ComputeSpeedBonus(float baseMagnitude, float baseMagnitudeWithoutSpeedBonus)
+            {
+                return baseMagnitude / baseMagnitudeWithoutSpeedBonus - 1f;
+            }
+
+            private static float ConvertBaseAttackMagnitude(WeaponComponentData weapon, StrikeType strikeType, float baseMagnitude)
+            {
+                float num = ((strikeType == StrikeType.Thrust) ? weapon.ThrustDamageFactor : weapon.SwingDamageFactor);
+                // Damage factors up to 2 are used as is; above 2 they grow as ln(f-1)+2, so 3
+                // becomes about 2.69 instead of 3. The curve meets the linear part at 2.
+                float num2 = ((!(num <= 2f)) ? (MathF.Log(num - 1f) + 2f) : num);
+                return baseMagnitude * num2;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.ComputeBlowMagnitudeMissile))]
+            private static bool ComputeBlowMagnitudeMissilePrefix(
+                in AttackInformation attackInformation,
+                in AttackCollisionData acd,
+                in MissionWeapon weapon,
+                float momentumRemaining,
+                in Vec2 victimVelocity,
+                out float baseMagnitude,
+                out float specialMagnitude)
+            {
+                BasicCharacterObject attackerAgentCharacter = attackInformation.AttackerAgentCharacter;
+                BasicCharacterObject attackerCaptainCharacter = attackInformation.AttackerCaptainCharacter;
+                float num;
+                if (!attackInformation.IsVictimAgentNull)
+                {
+                    // Speed is taken relative to the victim, so a missile hitting a target that
+                    // moves away from it strikes slower.
+                    num = (victimVelocity.ToVec3() - acd.MissileVelocity).Length;
+                }
+                else
+                {
+                    num = acd.MissileVelocity.Length;
+                }
+                baseMagnitude = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateStrikeMagnitudeForMissile(attackerAgentCharacter, attackerCaptainCharacter, acd.MissileTotalDamage, num, acd.MissileStartingBaseSpeed, weapon.CurrentUsageItem);
+
+                // Faster missiles get a bonus of sqrt(1 + 0.015*speed); at 60 it is sqrt(1.9) ≈
+                // 1.38.
+                float num2 = MathF.Sqrt(num * 0.015f + 1f);
+                baseMagnitude *= momentumRemaining * num2;
+                if (attackInformation.AttackerAgent != null)
+                {
+                    float weaponDamageMultiplier = MissionGameModels.Current.AgentStatCalculateModel.GetWeaponDamageMultiplier(attackInformation.AttackerAgent, weapon.CurrentUsageItem);
+                    baseMagnitude *= weaponDamageMultiplier;
+                }
+                specialMagnitude = baseMagnitude;
+                return false;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.ComputeBlowDamage))]
+            public static bool ComputeBlowDamagePrefix(
+            in AttackInformation attackInformation,
+            in AttackCollisionData attackCollisionData,
+            WeaponComponentData attackerWeapon,
+            DamageTypes damageType,
+            float magnitude,
+            int speedBonus,
+            bool cancelDamage,
+            out int inflictedDamage,
+            out int absorbedByArmor
+           )
+            {
+                float armorAmount = attackInformation.ArmorAmountFloat;
+                WeaponComponentData shieldOnBack = attackInformation.ShieldOnBack;
+                AgentFlag victimAgentFlag = attackInformation.VictimAgentFlag;
+                float victimAgentAbsorbedDamageRatio = attackInformation.VictimAgentAbsorbedDamageRatio;
+                float damageMultiplierOfBone = attackInformation.DamageMultiplierOfBone;
+                float combatDifficultyMultiplier = attackInformation.CombatDifficultyMultiplier;
+                Vec3 collisionGlobalPosition = attackCollisionData.CollisionGlobalPosition;
+                bool attackBlockedWithShield = attackCollisionData.AttackBlockedWithShield;
+                bool collidedWithShieldOnBack = attackCollisionData.CollidedWithShieldOnBack;
+                bool isFallDamage = attackCollisionData.IsFallDamage;
+                BasicCharacterObject attackerAgentCharacter = attackInformation.AttackerAgentCharacter;
+                BasicCharacterObject attackerCaptainCharacter = attackInformation.AttackerCaptainCharacter;
+                BasicCharacterObject victimAgentCharacter = attackInformation.VictimAgentCharacter;
+                BasicCharacterObject victimCaptainCharacter = attackInformation.VictimCaptainCharacter;
+                float num = 0f;
+                // Fall damage keeps armour at zero and skips the strike model's armour adjustment.
+                if (!isFallDamage)
+                {
+                    num = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateAdjustedArmorForBlow(armorAmount, attackerAgentCharacter, attackerCaptainCharacter, victimAgentCharacter, victimCaptainCharacter, attackerWeapon);
+                }
+                if (collidedWithShieldOnBack && shieldOnBack != null)
+                {
+                    // A hit landing on a shield worn on the back counts as 10 extra points of
+                    // armour.
+                    num += 10f;
+                }
+                BoneBodyPartType victimHitBodyPart = attackCollisionData.VictimHitBodyPart;
+                // Reads the victim's equipment from the static set by the
+                // Mission.GetAttackCollisionResults prefix, so this relies on that prefix having
+                // run for the current collision and throws if no victim was recorded.
+                ArmorComponent.ArmorMaterialTypes armorMaterialForBodyPart = GetArmorMaterialForBodyPart(victimHitBodyPart, attackInformation.IsVictimAgentMount, MissionPatch.victimOfGetAttackCollisionResults.SpawnEquipment);
+                WeaponClass weaponClass = ((attackerWeapon != null) ? attackerWeapon.WeaponClass : WeaponClass.Undefined);
+                float absorbedDamageRatio = victimAgentAbsorbedDamageRatio;
+                // absorbedDamageRatio scales both the damage and the bleed amount; the bleed
+                // output is discarded here.
+                float num2 = MissionCombatMechanicsHelperPatch.DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, num, absorbedDamageRatio, out var bleedDamage);
+                float num3 = 1f;
+                // Bone and difficulty multipliers are skipped for shield blocks and fall damage,
+                // so those hits use the raw armour-formula value.
+                if (!attackBlockedWithShield && !isFallDamage)
+                {
+                    num3 *= damageMultiplierOfBone;
+                    num3 *= combatDifficultyMultiplier;
+                }
+                num2 *= num3;
+
+                inflictedDamage = MBMath.ClampInt((int)Math.Ceiling(num2), 0, 2000);
+                // Recomputes the damage with zero armour so the difference is what armour soaked
+                // up; both values are rounded up and clamped to 0..2000 before subtracting, and
+                // the clamp can shrink or zero that difference.
+                int num4 = MBMath.ClampInt((int)Math.Ceiling(MissionCombatMechanicsHelperPatch.DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, 0f, absorbedDamageRatio, out bleedDamage) * num3), 0, 2000);
+                absorbedByArmor = num4 - inflictedDamage;
+                return false;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.ComputeBlowDamageOnShield))]
+            public static bool ComputeBlowDamageOnShieldPrefix(
+           in AttackInformation attackInformation,
+           in AttackCollisionData attackCollisionData,
+           WeaponComponentData attackerWeapon,
+           float blowMagnitude,
+           out int inflictedDamage
+          )
+            {
+                inflictedDamage = 0;
+                MissionWeapon victimShield = attackInformation.VictimShield;
+                if (victimShield.CurrentUsageItem.WeaponFlags.HasAnyFlag(WeaponFlags.CanBlockRanged) && attackInformation.CanGiveDamageToAgentShield)
+                {
+                    DamageTypes damageType = (DamageTypes)attackCollisionData.DamageType;
+                    int getModifiedArmorForCurrentUsage = victimShield.GetGetModifiedArmorForCurrentUsage();
+                    float absorbedDamageRatio = 1f;
+                    WeaponClass weaponClass = ((attackerWeapon != null) ? attackerWeapon.WeaponClass : WeaponClass.Undefined);
+                    // Shield damage uses the leather curve with the shield's armour value and no
+                    // bleed; body part None only affects the bleed, which is ignored.
+                    float num = DamageCalculator.ComputeDamage(BoneBodyPartType.None, ArmorComponent.ArmorMaterialTypes.Leather, weaponClass, damageType, blowMagnitude, getModifiedArmorForCurrentUsage, absorbedDamageRatio, out var bleedDamage);
+
+                    // Missile path reads attackerWeapon without a null check, unlike the class
+                    // lookup above, so it expects a weapon for every missile.
+                    if (attackCollisionData.IsMissile)
+                    {
+                        if (attackerWeapon.WeaponClass == WeaponClass.Javelin)  
+                        {
+                            num *= 0.25f;
+                        }
+                        else if (attackerWeapon.WeaponClass == WeaponClass.ThrowingAxe)
+                        {
+                            num *= 0.5f;
+                        }
+                        else if (attackerWeapon.WeaponFlags.HasAnyFlag(WeaponFlags.CanPenetrateShield))
+                        {
+                            num *= 0.5f;
+                        }
+                        else
+                        {
+                            num *= 0.1f;
+                        }
+                    }
+                    else
+                    {
+                        // Raw values 1 and 2 are cast the same way as DamageType above; both halve
+                        // the melee shield damage, other types keep it whole.
+                        if (attackCollisionData.DamageType == 1)
+                        {
+                            num *= 0.5f;
+                        }
+                        else if (attackCollisionData.DamageType == 2)
+                        {
+                            num *= 0.5f;
+                        }
+                    }
+                    if (attackerWeapon != null && attackerWeapon.WeaponFlags.HasAnyFlag(WeaponFlags.BonusAgainstShield))
+                    {
+                        num *= 2f;
+                    }
+                    // Stance and side multipliers and the damage model only run for positive
+                    // damage; otherwise the result stays 0.
+                    if (num > 0f)
+                    {
+                        if (!attackInformation.IsVictimAgentLeftStance)
+                        {
+                            num *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldRightStanceBlockDamageMultiplier);
+                        }
+                        if (attackCollisionData.CorrectSideShieldBlock)
+                        {
+                            num *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldCorrectSideBlockDamageMultiplier);
+                        }
+                        num = MissionGameModels.Current.AgentApplyDamageModel.CalculateShieldDamage(in attackInformation, num);
+                        // Truncates toward zero, so shield damage below 1 is dropped.
+                        inflictedDamage = (int)num;
+                    }
+                }
+                return false;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.DecideAgentShrugOffBlow))]
+            public static bool DecideAgentShrugOffBlowPrefix(
+            Agent victimAgent,
+            AttackCollisionData collisionData,
+            in Blow blow,
+            ref bool __result
+             )
+            {
+
+                __result = false;
+                // Only a victim left with at least 1 health can shrug off; otherwise the result
+                // stays false.
+                if (victimAgent.Health - (float)collisionData.InflictedDamage >= 1f)
+                {
+                    ManagedParametersEnum managedParameterType = ((blow.DamageType == DamageTypes.Cut) ? ManagedParametersEnum.DamageInterruptAttackThresholdCut : ((blow.DamageType == DamageTypes.Pierce) ? ManagedParametersEnum.DamageInterruptAttackThresholdPierce : ManagedParametersEnum.DamageInterruptAttackThresholdBlunt));
+
+                    float multiplier = MissionGameModels.Current.AgentApplyDamageModel.CalculateStaggerThresholdMultiplier(victimAgent);
+                    float managedParameter = ManagedParameters.Instance.GetManagedParameter(managedParameterType) * multiplier;
+
+                    MPPerkObject.MPPerkHandler perkHandler = MPPerkObject.GetPerkHandler(victimAgent);
+
+                    // A positive perk threshold replaces the managed value and its stagger
+                    // multiplier entirely; it is still doubled below.
+                    float? num = ((perkHandler != null) ? new float?(perkHandler.GetDamageInterruptionThreshold()) : null);
+                    if (num.HasValue && num.Value > 0f)
+                    {
+                        managedParameter = num.Value;
+                    }
+
+                    managedParameter *= 2;
+
+                    float inflicted = RegularMagnitude(in collisionData);
+
+                    // Low thresholds shrug off randomly: the roll lies between the threshold and
+                    // 20, and the blow is shrugged off when its magnitude is at or below it. From
+                    // 20 up the check is deterministic.
+                    if (managedParameter < 20)
+                        __result = LinearGuess(inflicted, managedParameter, 20, true);
+                    else
+                        __result = inflicted <= managedParameter;
+                }
+                // Horse charges never allow a shrug-off, whatever was decided above.
+                if (collisionData.IsHorseCharge)
+                {
+                    __result = false;
+                }
+                return false;
+            }
+
+            [HarmonyPostfix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.DecideAgentKnockedBackByBlow))]
+            public static void DecideAgentKnockedBackByBlowPostfix(
+            Agent attackerAgent,
+            Agent victimAgent,
+            in AttackCollisionData collisionData,
+            WeaponComponentData attackerWeapon,
+            in Blow blow,
+            ref bool __result)
+            {
+                // Adds a chance on top of the game's decision, never removes one: magnitude 18 or
+                // less never knocks back by this roll, 30 or more always does, linear between.
+                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 18, 30, false)); 
+            }
+
+            [HarmonyPostfix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.DecideAgentKnockedDownByBlow))]
+            public static void DecideAgentKnockedDownByBlowPostfix(
+            Agent attackerAgent,
+            Agent victimAgent,
+            in AttackCollisionData collisionData,
+            WeaponComponentData attackerWeapon,
+            in Blow blow,
+            ref bool __result)
+            {
+                // Athletics reduces chance of being knocked down
+                int athletics = 0;
+                if (victimAgent.Character != null)
+                    athletics = victimAgent.Character.GetSkillValue(DefaultSkills.Athletics);
+
+                // Each Athletics point raises the range by 0.05 and 0.1. Example: Athletics 100
+                // gives a 35..50 range, so a 40-magnitude blow knocks down about a third of the
+                // time.
+                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 30 + athletics * 0.05f, 40 + athletics * 0.1f, false)); 
+
+            }
+
+            [HarmonyPostfix]
+            [HarmonyPatch(nameof(MissionCombatMechanicsHelper.DecideAgentDismountedByBlow))]
+            public static void DecideAgentDismountedByBlowPostfix(
+            Agent attackerAgent,
+            Agent victimAgent,
+            in AttackCollisionData collisionData,
+            WeaponComponentData attackerWeapon,
+            in Blow blow,
+            ref bool __result)
+            {
+                // if this is true, then you get dismounted
+
+                // Riding reduces chance of being dismounted
+                int riding = 0;
+                if (victimAgent.Character != null)
+                    riding = victimAgent.Character.GetSkillValue(DefaultSkills.Riding);
+
+                // Same scale as knockdown, with Riding instead of Athletics; 100 Riding makes the
+                // range 35..50.
+                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 30 + riding * 0.05f, 40 + riding * 0.1f, false)); 
+            }
+
+            /// <summary>
+            /// Missile magnitude counts as a third and horse charge as four times for stagger
+            /// rolls, so a 90 missile behaves like 30 and a 10 charge like 40.
+            /// </summary>
+            private static float RegularMagnitude(in AttackCollisionData collisionData)
+            {
+                float inflicted = collisionData.BaseMagnitude;
+                if (collisionData.IsMissile) inflicted *= 0.333f; // divide by 3
+                if (collisionData.IsHorseCharge) inflicted *= 4;
+
+                return inflicted;
+            }
+
+            /// <summary>
+            /// One shared generator; System.Random is not thread-safe if the hooks run on several
+            /// threads.
+            /// </summary>
+            private static System.Random rand = new System.Random();
+            /// <summary>
+            /// Draws y uniformly in [lo, hi). Without revert it is true when x &gt;= y, so the
+            /// chance rises linearly from 0 at lo to 1 at hi; revert inverts the comparison.
+            /// </summary>
+            private static bool LinearGuess(float x, float lo, float hi, bool revert = false)
+            {
+                float y = rand.NextFloat() * (hi - lo) + lo;
+                if (!revert)
+                    return x >= y;
+                else
+                    return x <= y;
+            }
+
+            private static ArmorComponent.ArmorMaterialTypes GetArmorMaterialForBodyPart(BoneBodyPartType bodyPart, bool isMount, Equipment equipment)
+            {
+                if (bodyPart == BoneBodyPartType.None)
+                {
+                    return ArmorComponent.ArmorMaterialTypes.None;
+                }
+                EquipmentIndex equipmentIndex = EquipmentIndex.None;
+                if (isMount)
+                {
+                    equipmentIndex = EquipmentIndex.HorseHarness;
+                }
+                else
+                {
+                    switch (bodyPart)
+                    {
+                        case BoneBodyPartType.Head:
+                        case BoneBodyPartType.Neck:
+                            equipmentIndex = EquipmentIndex.Head;
+                            break;
+                        case BoneBodyPartType.Chest:
+                        case BoneBodyPartType.Abdomen:
+                            equipmentIndex = EquipmentIndex.Body;
+                            break;
+                        case BoneBodyPartType.ShoulderLeft:
+                        case BoneBodyPartType.ShoulderRight:
+                            equipmentIndex = EquipmentIndex.Cape;
+                            break;
+                        case BoneBodyPartType.ArmLeft:
+                        case BoneBodyPartType.ArmRight:
+                            equipmentIndex = EquipmentIndex.Gloves;
+                            break;
+                        case BoneBodyPartType.Legs:
+                            equipmentIndex = EquipmentIndex.Leg;
+                            break;
+                    }
+                }
+                ArmorComponent.ArmorMaterialTypes armorMaterialTypes = ArmorComponent.ArmorMaterialTypes.None;
+                if (equipmentIndex != EquipmentIndex.None)
+                {
+                    // Shoulders take whichever of body armour or cape has the larger material enum
+                    // value; if only one is worn, that one is used.
+                    if (equipmentIndex == EquipmentIndex.Cape)
+                    {
+                        EquipmentElement equipmentElement = equipment[EquipmentIndex.Body];
+                        EquipmentElement equipmentElement2 = equipment[equipmentIndex];
+                        if (equipmentElement.Item == null)
+                        {
+                            if (equipmentElement2.Item != null)
+                            {
+                                // Assumes every item in these slots has an ArmorComponent.
+                                armorMaterialTypes = equipmentElement2.Item.ArmorComponent.MaterialType;
+                            }
+                        }
+                        else if (equipmentElement2.Item == null)
+                        {
+                            armorMaterialTypes = equipmentElement.Item.ArmorComponent.MaterialType;
+                        }
+                        else
+                        {
+                            int materialType = (int)equipmentElement.Item.ArmorComponent.MaterialType;
+                            int materialType2 = (int)equipmentElement2.Item.ArmorComponent.MaterialType;
+                            armorMaterialTypes = (ArmorComponent.ArmorMaterialTypes)((materialType > materialType2) ? materialType : materialType2);
+                        }
+                    }
+                    else
+                    {
+                        EquipmentElement equipmentElement3 = equipment[equipmentIndex];
+                        if (equipmentElement3.Item != null)
+                        {
+                            armorMaterialTypes = equipmentElement3.Item.ArmorComponent.MaterialType;
+                        }
+                    }
+                }
+                return armorMaterialTypes;
+            }
+
+            private static class DamageCalculator
+            {
+                public const float MaterialClothAgainstBlunt = 0.6f;
+
+                public const float MaterialClothAgainstSharp = 0.8f;
+
+                public const float MaterialLeatherAgainstBlunt = 1f;
+
+                public const float MaterialLeatherAgainstSharp = 1f;
+
+                public const float MaterialChainmailAgainstBlunt = 0.6f;
+
+                public const float MaterialChainmailAgainstSharp = 1.4f;
+
+                public const float MaterialPlateAgainstBlunt = 1.4f;
+
+                public const float MaterialPlateAgainstSharp = 1.4f;
+
+                public const float ArmorAbsorbMainFactor = 0.12f;
+
+                public const float ArmorPenetrateFactor = 0.1f;
+
+                public const float ArmorThresholdFactorCut = 0.6f;
+
+                public const float ArmorThresholdFactorPierce = 0.4f;
+
+                public const float ArmorThresholdFactorBlunt = 0f;
+
+                public const float PostDamageMultiplierCut = 2f;
+
+                public const float PostDamageMultiplierPierce = 1f;
+
+                public const float PostDamageMultiplierBlunt = 0.8f;
+                public static float ComputeDamage(BoneBodyPartType bodyPart, ArmorComponent.ArmorMaterialTypes material, WeaponClass weaponType, DamageTypes damageType, float magnitude, float armorEffectiveness, float absorbedDamageRatio, out float bleedDamage)
+                {
+                    float num;
+                    float num2;
+                    float num3;
+                    switch (material)
+                    {
+                        case ArmorComponent.ArmorMaterialTypes.Cloth:
+                            num = 0.6f;
+                            num2 = 0.8f;
+                            num3 = num2;
+                            break;
+                        case ArmorComponent.ArmorMaterialTypes.Leather:
+                            num = 1f;
+                            num2 = 1f;
+                            num3 = num2;
+                            break;
+                        case ArmorComponent.ArmorMaterialTypes.Chainmail:
+                            num = 0.6f;
+                            num2 = 1.4f;
+                            num3 = num2;
+                            break;
+                        case ArmorComponent.ArmorMaterialTypes.Plate:
+                            num = 1.4f;
+                            num2 = 1.4f;
+                            num3 = num2;
+                            break;
+                        // Unknown material, including None for unarmoured or unmapped parts, gives
+                        // exponents of 0, so num8^0 = 1 and the full magnitude passes before the
+                        // flat armour subtraction.
+                        default:
+                            num3 = 0f;
+                            num2 = 0f;
+                            num = 0f;
+                            break;
+                    }
+                    float num4 = 0.12f * armorEffectiveness;
+                    float num5 = 0.1f * magnitude;
+                    // num6 = 10/magnitude; a magnitude of zero makes this infinite and the result
+                    // NaN, and (int)Math.Ceiling of NaN gives an undefined value before the clamp.
+                    float num6 = 1f / num5;
+                    // num8 is the positive root of x^2 + 2*num7*x - num6 = 0. Example: magnitude
+                    // 20, armour 25 gives num5 = 2, num6 = 0.5, num7 = (3 + 1 - 2) * 0.25 = 0.5,
+                    // num8 = sqrt(0.75) - 0.5 ≈ 0.366. It falls as armour rises and feeds the
+                    // material exponents in BluntMixedDamage.
+                    float num7 = (num4 + 1f - num5) * (0.5f * num6);
+                    float num8 = (float)Math.Sqrt(num6 + num7 * num7) - num7;
+                    float result;
+                    // The first factor is the blunt share of a cut and the second the blunt share
+                    // of a pierce; axes and maces carry half their damage as blunt for both.
+                    switch (weaponType)
+                    {
+                        case WeaponClass.OneHandedAxe:
+                        case WeaponClass.TwoHandedAxe:
+                        case WeaponClass.Mace:
+                        case WeaponClass.TwoHandedMace:
+                            result = BluntMixedDamage(0.5f, 0.5f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            break;
+                        case WeaponClass.Dagger:
+                        case WeaponClass.OneHandedSword:
+                        case WeaponClass.TwoHandedSword:
+                        case WeaponClass.Pick:
+                        case WeaponClass.OneHandedPolearm:
+                        case WeaponClass.TwoHandedPolearm:
+                        case WeaponClass.LowGripPolearm:
+                        case WeaponClass.Javelin:
+                            result = BluntMixedDamage(0.3f, 0.5f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            break;
+                        default:
+                            result = BluntMixedDamage(0.3f, 0.3f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            break;
+                    }
+                    bleedDamage *= absorbedDamageRatio;
+                    return result * absorbedDamageRatio;
+                }
+
+                /// <summary>
+                /// be, ce and pe are the blunt, cut and pierce exponents on num3 (less than 1), so
+                /// larger exponents mean that material resists that damage type more. Only the
+                /// sharp part loses flat armour: 0.6 per point for cut, 0.4 for pierce, none for
+                /// blunt.
+                /// </summary>
+                private static float BluntMixedDamage(float bfc, float bfp, float magnitude, float num3, BoneBodyPartType bodyPart, DamageTypes damageType, float armorEffectiveness, float ce, float pe, float be, out float bleedDamage)
+                {
+                    // The blunt component never subtracts flat armour (factor 0) and is scaled by
+                    // 0.8.
+                    float num = Math.Max(0f, (float)Math.Pow(num3, be) * magnitude - armorEffectiveness * 0f) * 0.8f;
+                    bleedDamage = 0f;
+                    float result;
+                    switch (damageType)
+                    {
+                        case DamageTypes.Cut:
+                            {
+                                // Example: bfc 0.5, magnitude 20, num3 0.366, leather (ce 1),
+                                // armour 25 gives 0.5 * max(0, 7.32 - 15) = 0, so only the blunt
+                                // share hurts.
+                                float num2 = (1f - bfc) * Math.Max(0f, (float)Math.Pow(num3, ce) * magnitude - armorEffectiveness * 0.6f);
+                                // The sharp part of a cut is doubled here and also returned
+                                // unscaled as bleed.
+                                result = num * bfc + num2 * 2f;
+                                bleedDamage = num2;
+                                break;
+                            }
+                        case DamageTypes.Pierce:
+                            {
+                                float num2 = (1f - bfp) * Math.Max(0f, (float)Math.Pow(num3, pe) * magnitude - armorEffectiveness * 0.4f);
+                                result = num * bfp + num2 * 1f;
+                                bleedDamage = num2;
+                                break;
+                            }
+                        case DamageTypes.Blunt:
+                            result = num;
+                            break;
+                        default:
+                            result = 0f;
+                            break;
+                    }
+                    return result;
+                }
+            }
+
+        }
+
+        [HarmonyPatch(typeof(Mission))]
+        public static class MissionPatch
+        {
+            private static Agent attackerOfGetAttackCollisionResults;
+            public static Agent victimOfGetAttackCollisionResults;
+
+            public static void Init(Harmony harmony)
+            {
+                var prefix = new HarmonyMethod(typeof(CombatCalculatorHarmony.MissionPatch).GetMethod(nameof(GetAttackCollisionResultsPrefix),
+                                                        BindingFlags.NonPublic | BindingFlags.Static));
+                harmony.Patch(
+                    original: typeof(Mission).GetMethod("GetAttackCollisionResults", BindingFlags.NonPublic | BindingFlags.Instance),
+                     prefix: prefix
+                );
+            }
+
+            /// <summary>
+            /// Keeps the original method running and only records the agents for
+            /// ComputeBlowDamagePrefix; the out values it sets are replaced when the original runs.
+            /// </summary>
+            private static void GetAttackCollisionResultsPrefix(Agent attackerAgent,
+            Agent victimAgent,
+            GameEntity hitObject,
+            float momentumRemaining,
+            ref AttackCollisionData attackCollisionData,
+            in MissionWeapon attackerWeapon,
+            bool crushedThrough,
+            bool cancelDamage,
+            bool crushedThroughWithoutAgentCollision,
+            out WeaponComponentData shieldOnBack,
+            out CombatLogData combatLog
+            )
+            {
+                shieldOnBack = null;
+                combatLog = default(CombatLogData);
+                attackerOfGetAttackCollisionResults = attackerAgent;
+                victimOfGetAttackCollisionResults = victimAgent;
+            }
+
+        }
+
+        [HarmonyPatch(typeof(CombatStatCalculator))]
+        private static class CombatStatCalculatorPatch
+        {
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(CombatStatCalculator.CalculateStrikeMagnitudeForSwing))]
+            public static bool CalculateStrikeMagnitudeForSwingPrefix(float swingSpeed, float impactPointAsPercent, float weaponWeight, float weaponLength, float weaponInertia, float weaponCoM, float extraLinearSpeed, ref float __result)
+            {
+                // rotation
+                float momentum = weaponInertia + weaponWeight * (weaponCoM * weaponCoM * 0.2f);
+                // NOTE: reduce fast swings of long weapon... whatever
+                float shape = 0.5f + 1f / (2f + momentum * 0.5f);
+                swingSpeed *= shape;
+                float localDistance = weaponLength * impactPointAsPercent - weaponCoM;
+                float num2 = swingSpeed * (0.5f + weaponCoM) + extraLinearSpeed;
+                float num3 = 0.5f * weaponWeight * num2 * num2;
+                float num4 = 0.5f * weaponInertia * swingSpeed * swingSpeed;
+                float num5 = num3 + num4;
+                // Impulse exchanged with an immovable target at the hit point; the damage is the
+                // kinetic energy lost, num5 - num11. A weaponInertia of zero makes this and num8
+                // divide by zero.
+                float num6 = (num2 + swingSpeed * localDistance) / (1f / weaponWeight + localDistance * localDistance / weaponInertia);
+                float num7 = num2 - num6 / weaponWeight;
+                float num8 = swingSpeed - num6 * localDistance / weaponInertia;
+                float num9 = 0.5f * weaponWeight * num7 * num7;
+                float num10 = 0.5f * weaponInertia * num8 * num8;
+                float num11 = num9 + num10;
+                // The +0.5 gives a small floor before the 0.067 scale.
+                float num12 = num5 - num11 + 0.5f;
+                __result = 0.067f * num12;
+                return false;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch(nameof(CombatStatCalculator.CalculateStrikeMagnitudeForThrust))]
+            private static bool CalculateStrikeMagnitudeForThrustPrefix(float thrustWeaponSpeed, float weaponWeight, float extraLinearSpeed, bool isThrown, ref float __result)
+            {
+                float num = thrustWeaponSpeed + extraLinearSpeed;
+                // A relative speed of zero or below gives no thrust magnitude, held or thrown.
+                if (num > 0f)
+                {
+                    if (!isThrown)  // lance or thrusting sword
+                    {
+                        // Held thrusts add 2.5 to the weight for the arm behind them, and the
+                        // 30/(v+6) term lifts slow thrusts. Example: v 4 gives an effective speed
+                        // of 7.
+                        weaponWeight += 2.5f;
+                        float num2 = num + 30f / (num + 6f);
+                        float num3 = 0.5f * weaponWeight * num2 * num2;
+                        __result = 0.125f * num3;
+                        return false;
+                    }
+                    else // thrown stuff
+                    {
+                        // Thrown weapons use plain kinetic energy with no added weight or speed
+                        // bonus.
+                        float num2 = 0.5f * weaponWeight * num * num;
+                        __result = 0.125f * num2;
+                        return false;
+                    }
+                }
+                else
+                {
+                    __result = 0f;
+                    return false;
+                }
+            }
+					
+        }
+    }
+}
