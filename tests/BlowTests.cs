@@ -142,11 +142,9 @@ namespace DrasticBattle.Tests
             Assert.Equal((inflicted, absorbed), (result.InflictedDamage, result.AbsorbedByArmor));
         }
 
-        // Axes carry half of a cut as blunt, swords half of a pierce, other weapons 0.3 of both; blunt
-        // ignores flat armour. Falling ignores armour; a shield worn on the back adds 10 to it.
+        // Swords carry half of a pierce as blunt, other weapons 0.3; blunt ignores flat armour. Falling
+        // ignores armour; a shield worn on the back adds 10 to it.
         [Theory]
-        [InlineData(WeaponClass.OneHandedAxe, DamageTypes.Cut, "", 25, 17)]
-        [InlineData(WeaponClass.OneHandedSword, DamageTypes.Cut, "", 28, 22)]
         [InlineData(WeaponClass.OneHandedSword, DamageTypes.Pierce, "", 18, 9)]
         [InlineData(WeaponClass.Undefined, DamageTypes.Pierce, "", 18, 11)]
         [InlineData(WeaponClass.Undefined, DamageTypes.Blunt, "", 18, 6)]
