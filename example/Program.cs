@@ -23,7 +23,7 @@ internal static class Program
         horse.Velocity = new Vec2(8f, 0f);
         victim.Position = new Vec3(1f, 0f, 0f);
 
-        // The horse's chest meets the soldier's a metre ahead of him.
+        // The horse, at 8, meets the soldier a metre short of his centre.
         AttackCollisionData collision = new AttackCollisionData { IsHorseCharge = true, DamageType = (int)DamageTypes.Blunt, VictimHitBodyPart = BoneBodyPartType.Chest };
         Console.WriteLine($"Soldier's health before the charge: {victim.Health}");
         mission.ChargeDamageCallback(ref collision, default(Blow), horse, victim);
