@@ -54,12 +54,8 @@ namespace DrasticBattle.Tests
 
         private static CharacterObject Troop(params (EquipmentIndex Slot, ItemObject Item)[] items)
         {
-            CharacterObject troop = new CharacterObject();
+            CharacterObject troop = Equip(new CharacterObject(), items);
             troop.Equipment[EquipmentIndex.Body] = new EquipmentElement(new ItemObject { Weight = 10f, ArmorComponent = new ArmorComponent { BodyArmor = 20 } });
-            foreach ((EquipmentIndex slot, ItemObject item) in items)
-            {
-                troop.Equipment[slot] = new EquipmentElement(item);
-            }
             return troop;
         }
 

@@ -39,13 +39,15 @@ namespace DrasticBattle.Tests
 
         public Agent Spawn(BattleSideEnum side, params (EquipmentIndex Slot, ItemObject Item)[] items) => Spawn(new BasicCharacterObject(), side, items);
 
-        public Agent Spawn(BasicCharacterObject character, BattleSideEnum side, params (EquipmentIndex Slot, ItemObject Item)[] items)
+        public Agent Spawn(BasicCharacterObject character, BattleSideEnum side, params (EquipmentIndex Slot, ItemObject Item)[] items) => Mission.SpawnAgent(Equip(character, items), side);
+
+        public static T Equip<T>(T character, params (EquipmentIndex Slot, ItemObject Item)[] items) where T : BasicCharacterObject
         {
             foreach ((EquipmentIndex slot, ItemObject item) in items)
             {
                 character.Equipment[slot] = new EquipmentElement(item);
             }
-            return Mission.SpawnAgent(character, side);
+            return character;
         }
 
         public static ItemObject Armor(ArmorComponent.ArmorMaterialTypes material, int armor) =>
