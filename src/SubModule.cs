@@ -162,8 +162,8 @@ namespace DrasticBattle
                 float num3 = equipment.GetArmArmorSum() + equipment.GetHeadArmorSum() + equipment.GetHumanBodyArmorSum() + equipment.GetLegArmorSum();
                 // Squaring the armor sum and dividing by total armor weight rewards more armor per
                 // unit of weight. Example: sum 100 at weight 20 gives 500. With no armor the
-                // division is 0/0, which is NaN for floats.
-                num3 = num3 * num3 / equipment.GetTotalWeightOfArmor(true);
+                // term is 0, as the division would be 0/0.
+                num3 = (num3 > 0f) ? (num3 * num3 / equipment.GetTotalWeightOfArmor(true)) : 0f;
                 defencePoints += num3 * 10f + 4000f;
                 for (EquipmentIndex equipmentIndex = EquipmentIndex.WeaponItemBeginSlot; equipmentIndex < EquipmentIndex.NumAllWeaponSlots; equipmentIndex++)
                 {

@@ -50,6 +50,8 @@ namespace DrasticBattle.Tests
             CharacterObject troop = Troop((EquipmentIndex.WeaponItemBeginSlot, Item(50f, OneHanded)));
             troop.SetSkillValue(OneHanded, 150);
             Assert.Equal(0.4275f, new DefaultMilitaryPowerModel().GetDefaultTroopPower(troop), 5);
+            // No armour and no weapons leave only the 4000 defence base: 4000 * 0.005 * 0.015.
+            Assert.Equal(0.3f, new DefaultMilitaryPowerModel().GetDefaultTroopPower(new CharacterObject()), 5);
         }
 
         private static CharacterObject Troop(params (EquipmentIndex Slot, ItemObject Item)[] items)
