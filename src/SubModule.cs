@@ -15,10 +15,10 @@ namespace DrasticBattle
 {
     internal class Main : MBSubModuleBase
     {
-        public static readonly Color Golden_V2_0 = Color.FromUint(0xE6B812);
-        public static readonly Color Blue_V2_1 = Color.FromUint(0x40A0FF);
-        public static readonly Color Cyan_V2_2 = Color.FromUint(0x77FFCC);
-        public static readonly Color Sky_V2_3 = Color.FromUint(0x66CCFF);
+        public static readonly Color Golden = Color.FromUint(0xE6B812);
+        public static readonly Color Blue = Color.FromUint(0x40A0FF);
+        public static readonly Color Cyan = Color.FromUint(0x77FFCC);
+        public static readonly Color Sky = Color.FromUint(0x66CCFF);
 
         public static string FullPath { get; } = BasePath.Name + "Modules/" + ModuleName;
         public static ModuleInfo moduleInfo = null;
@@ -47,7 +47,7 @@ namespace DrasticBattle
 
             // moduleInfo is set in OnSubModuleLoad, which has to run before this so the version is
             // available.
-            InformationManager.DisplayMessage(new InformationMessage($"DrasticBattle {moduleInfo.Version.ToString()}", Cyan_V2_2));
+            InformationManager.DisplayMessage(new InformationMessage($"DrasticBattle {moduleInfo.Version.ToString()}", Cyan));
         }
     }
 
@@ -124,7 +124,7 @@ namespace DrasticBattle
             [HarmonyPrefix, HarmonyPatch("GetDefaultTroopPower")]
             private static bool GetDefaultTroopPowerPrefix(CharacterObject troop, ref float __result)
             {
-                __result = ((BasicCharacterObject)troop).GetPower();
+                __result = troop.GetPower();
                 return false;
             }
         }
@@ -135,16 +135,16 @@ namespace DrasticBattle
             [HarmonyPrefix, HarmonyPatch("GetPower")]
             private static bool GetPowerPrefix(CharacterObject __instance, ref float __result)
             {
-                float num;
-                float num2;
-                // The result flag is unused; the call exists to fill the attack and defence
-                // points. Calling the prefix method directly bypasses the patched original.
-                bool flag = GetSimulationAttackPowerPrefix(__instance, out num, out num2, null);
-                num *= 0.2f;
-                num2 *= 0.005f;
+                float attackPoints;
+                float defencePoints;
+                // The result is unused; the call exists to fill the attack and defence points.
+                // Calling the prefix method directly bypasses the patched original.
+                GetSimulationAttackPowerPrefix(__instance, out attackPoints, out defencePoints, null);
+                attackPoints *= 0.2f;
+                defencePoints *= 0.005f;
                 // Defence is weighted at 1/40 of attack before the common 0.015 scale. Note that
                 // the 4000 defence base alone contributes 4000*0.005*0.015 = 0.3.
-                __result = (num + num2) * 0.015f;
+                __result = (attackPoints + defencePoints) * 0.015f;
                 return false;
             }
 
@@ -157,14 +157,14 @@ namespace DrasticBattle
                 }
                 attackPoints = 0f;
                 defencePoints = 0f;
-                float num = 0f;
-                float num2 = 0f;
-                float num3 = equipment.GetArmArmorSum() + equipment.GetHeadArmorSum() + equipment.GetHumanBodyArmorSum() + equipment.GetLegArmorSum();
+                float bestWeaponPoints = 0f;
+                float mountPoints = 0f;
+                float armorPoints = equipment.GetArmArmorSum() + equipment.GetHeadArmorSum() + equipment.GetHumanBodyArmorSum() + equipment.GetLegArmorSum();
                 // Squaring the armor sum and dividing by total armor weight rewards more armor per
                 // unit of weight. Example: sum 100 at weight 20 gives 500. With no armor the
                 // term is 0, as the division would be 0/0.
-                num3 = (num3 > 0f) ? (num3 * num3 / equipment.GetTotalWeightOfArmor(true)) : 0f;
-                defencePoints += num3 * 10f + 4000f;
+                armorPoints = (armorPoints > 0f) ? (armorPoints * armorPoints / equipment.GetTotalWeightOfArmor(true)) : 0f;
+                defencePoints += armorPoints * 10f + 4000f;
                 for (EquipmentIndex equipmentIndex = EquipmentIndex.WeaponItemBeginSlot; equipmentIndex < EquipmentIndex.NumAllWeaponSlots; equipmentIndex++)
                 {
                     EquipmentElement equipmentElement = equipment[equipmentIndex];
@@ -173,50 +173,50 @@ namespace DrasticBattle
                         // Skill scales effectiveness from 0.3 at skill 0 up to 1.0 at skill 300.
                         // Example: skill 150 gives 0.3 + 0.5*0.7 = 0.65. Items with no relevant
                         // skill count in full.
-                        float num4 = (equipmentElement.Item.RelevantSkill == null) ? 1f : (0.3f + __instance.GetSkillValue(equipmentElement.Item.RelevantSkill) / 300f * 0.7f);
-                        float num5 = num4 * equipmentElement.Item.Effectiveness;
+                        float skillFactor = (equipmentElement.Item.RelevantSkill == null) ? 1f : (0.3f + __instance.GetSkillValue(equipmentElement.Item.RelevantSkill) / 300f * 0.7f);
+                        float weaponPoints = skillFactor * equipmentElement.Item.Effectiveness;
                         if (equipmentElement.Item.PrimaryWeapon.IsRangedWeapon)
                         {
-                            for (EquipmentIndex equipmentIndex2 = EquipmentIndex.WeaponItemBeginSlot; equipmentIndex2 < EquipmentIndex.NumAllWeaponSlots; equipmentIndex2++)
+                            for (EquipmentIndex ammoIndex = EquipmentIndex.WeaponItemBeginSlot; ammoIndex < EquipmentIndex.NumAllWeaponSlots; ammoIndex++)
                             {
-                                EquipmentElement equipmentElement2 = equipment[equipmentIndex2];
+                                EquipmentElement ammoElement = equipment[ammoIndex];
                                 // Only the first ammo slot found (other than the weapon itself) is
                                 // added to a ranged weapon's value, and it uses the ranged
                                 // weapon's skill factor.
-                                if (equipmentIndex != equipmentIndex2 && !equipmentElement2.IsEmpty && equipmentElement2.Item.PrimaryWeapon.IsAmmo)
+                                if (equipmentIndex != ammoIndex && !ammoElement.IsEmpty && ammoElement.Item.PrimaryWeapon.IsAmmo)
                                 {
-                                    num5 += num4 * equipmentElement2.Item.Effectiveness;
+                                    weaponPoints += skillFactor * ammoElement.Item.Effectiveness;
                                     break;
                                 }
                             }
                         }
                         if (equipmentElement.Item.PrimaryWeapon.IsShield)
                         {
-                            defencePoints += num5 * 10f;
+                            defencePoints += weaponPoints * 10f;
                         }
                         else
                         {
                             // Attack comes only from the single best non-shield weapon, while
                             // shields add to defence instead.
-                            num = MathF.Max(num, num5);
+                            bestWeaponPoints = MathF.Max(bestWeaponPoints, weaponPoints);
                         }
                     }
                 }
-                attackPoints += num;
-                for (EquipmentIndex equipmentIndex3 = EquipmentIndex.Horse; equipmentIndex3 <= EquipmentIndex.HorseHarness; equipmentIndex3++)
+                attackPoints += bestWeaponPoints;
+                for (EquipmentIndex mountIndex = EquipmentIndex.Horse; mountIndex <= EquipmentIndex.HorseHarness; mountIndex++)
                 {
-                    EquipmentElement equipmentElement3 = equipment[equipmentIndex3];
-                    if (!equipmentElement3.IsEmpty)
+                    EquipmentElement mountElement = equipment[mountIndex];
+                    if (!mountElement.IsEmpty)
                     {
-                        num2 += equipmentElement3.Item.Effectiveness;
+                        mountPoints += mountElement.Item.Effectiveness;
                     }
                 }
-                // The horse skill factor also scales the harness value, because num2 holds horse
-                // and harness together.
-                float num6 = (equipment.Horse.Item != null && equipment.Horse.Item.RelevantSkill != null) ? (0.3f + __instance.GetSkillValue(equipment.Horse.Item.RelevantSkill) / 300f * 0.7f) : 1f;
-                num2 *= num6;
-                attackPoints += num2 * 2.5f;
-                defencePoints += num2 * 5f;
+                // The horse skill factor also scales the harness value, because mountPoints holds
+                // horse and harness together.
+                float horseSkillFactor = (equipment.Horse.Item != null && equipment.Horse.Item.RelevantSkill != null) ? (0.3f + __instance.GetSkillValue(equipment.Horse.Item.RelevantSkill) / 300f * 0.7f) : 1f;
+                mountPoints *= horseSkillFactor;
+                attackPoints += mountPoints * 2.5f;
+                defencePoints += mountPoints * 5f;
                 return false;
             }
         }
@@ -227,15 +227,15 @@ namespace DrasticBattle
         [HarmonyPatch(typeof(DefaultItemValueModel))]
         private static class DefaultItemValueModelPatch
         {
-            private static MethodInfo _GetFactor = typeof(DefaultItemValueModel).GetMethod("GetFactor", BindingFlags.Instance | BindingFlags.NonPublic);
+            private static MethodInfo MethodGetFactor = typeof(DefaultItemValueModel).GetMethod("GetFactor", BindingFlags.Instance | BindingFlags.NonPublic);
 
             [HarmonyPrefix, HarmonyPatch("CalculateTierMeleeWeapon")]
             private static bool CalculateTierMeleeWeaponPrefix(WeaponComponent weaponComponent, DefaultItemValueModel __instance, ref float __result)
             {
                 // Both start at float.MinValue so the first usage always becomes the best. With no
-                // usages, num keeps that value until the clamp turns it into -1.5.
-                float num = float.MinValue;
-                float num2 = float.MinValue;
+                // usages, bestTier keeps that value until the clamp turns it into -1.5.
+                float bestTier = float.MinValue;
+                float secondTier = float.MinValue;
 
                 for (int i = 0; i < weaponComponent.Weapons.Count; i++)
                 {
@@ -243,63 +243,63 @@ namespace DrasticBattle
                     // Thrust counts at 70% of its raw damage and swing gets a further 1.1x below,
                     // so equal thrust and swing numbers favour the swing. Speed enters as
                     // (speed/100)^1.5: a speed of 100 gives 1.0, a speed of 81 gives about 0.73.
-                    float num3 = weaponComponentData.ThrustDamage * 0.7f * (float)_GetFactor.Invoke(__instance, new object[] { weaponComponentData.ThrustDamageType }) * MathF.Pow(weaponComponentData.ThrustSpeed * 0.01f, 1.5f);
-                    float num4 = weaponComponentData.SwingDamage * (float)_GetFactor.Invoke(__instance, new object[] { weaponComponentData.SwingDamageType }) * MathF.Pow(weaponComponentData.SwingSpeed * 0.01f, 1.5f);
-                    float num5 = MathF.Max(num3, num4 * 1.1f);
+                    float thrustValue = weaponComponentData.ThrustDamage * 0.7f * (float)MethodGetFactor.Invoke(__instance, new object[] { weaponComponentData.ThrustDamageType }) * MathF.Pow(weaponComponentData.ThrustSpeed * 0.01f, 1.5f);
+                    float swingValue = weaponComponentData.SwingDamage * (float)MethodGetFactor.Invoke(__instance, new object[] { weaponComponentData.SwingDamageType }) * MathF.Pow(weaponComponentData.SwingSpeed * 0.01f, 1.5f);
+                    float attackValue = MathF.Max(thrustValue, swingValue * 1.1f);
                     if (weaponComponentData.WeaponFlags.HasAnyFlag(WeaponFlags.NotUsableWithTwoHand))
                     {
-                        num5 *= 0.8f;
+                        attackValue *= 0.8f;
                     }
                     if (weaponComponentData.WeaponClass == WeaponClass.ThrowingKnife || weaponComponentData.WeaponClass == WeaponClass.ThrowingAxe)
                     {
-                        num5 *= 1.2f;
+                        attackValue *= 1.2f;
                     }
                     if (weaponComponentData.WeaponClass == WeaponClass.Javelin)
                     {
-                        num5 *= 0.8f;
+                        attackValue *= 0.8f;
                     }
 
-                    float num6 = weaponComponentData.WeaponLength * 0.01f;
+                    float lengthFactor = weaponComponentData.WeaponLength * 0.01f;
                     // Length adds 1% per unit on top of the attack value. Example: attack value
                     // 100 with length 100 gives 0.06*100*2 - 3.5 = 8.5, which the clamp below caps
                     // at 7.5.
-                    float num7 = 0.06f * (num5 * (1f + num6)) - 3.5f;
-                    // Keeps the two highest tier values seen across the weapon's usages, num being
-                    // the best and num2 the second. A tie with the best pushes the old best down
-                    // to second place.
-                    if (num7 > num2)
+                    float usageTier = 0.06f * (attackValue * (1f + lengthFactor)) - 3.5f;
+                    // Keeps the two highest tier values seen across the weapon's usages, bestTier
+                    // being the best and secondTier the second. A tie with the best pushes the old
+                    // best down to second place.
+                    if (usageTier > secondTier)
                     {
-                        if (num7 >= num)
+                        if (usageTier >= bestTier)
                         {
-                            num2 = num;
-                            num = num7;
+                            secondTier = bestTier;
+                            bestTier = usageTier;
                         }
                         else
                         {
-                            num2 = num7;
+                            secondTier = usageTier;
                         }
                     }
 
                 }
 
-                num = MathF.Clamp(num, -1.5f, 7.5f);
-                // num2 stays at float.MinValue when only one usage exists, so it is clamped only
-                // once it has been set; the single-usage branch below never reads it.
-                if (num2 != float.MinValue)
+                bestTier = MathF.Clamp(bestTier, -1.5f, 7.5f);
+                // secondTier stays at float.MinValue when only one usage exists, so it is clamped
+                // only once it has been set; the single-usage branch below never reads it.
+                if (secondTier != float.MinValue)
                 {
-                    num2 = MathF.Clamp(num2, -1.5f, 7.5f);
+                    secondTier = MathF.Clamp(secondTier, -1.5f, 7.5f);
                 }
 
                 if (weaponComponent.Weapons.Count > 1)
                 {
-                    // The second-best usage raises the tier by a fifth-root factor. Example: num
-                    // 7.5 and num2 7.5 give (1 + 9/10)^0.2, about 1.14, so the result is about
-                    // 8.5.
-                    __result = num * MathF.Pow(1f + (num2 + 1.5f) / (num + 2.5f), 0.2f);
+                    // The second-best usage raises the tier by a fifth-root factor. Example:
+                    // bestTier 7.5 and secondTier 7.5 give (1 + 9/10)^0.2, about 1.14, so the
+                    // result is about 8.5.
+                    __result = bestTier * MathF.Pow(1f + (secondTier + 1.5f) / (bestTier + 2.5f), 0.2f);
                     return false;
                 }
 
-                __result = num;
+                __result = bestTier;
                 return false;
             }
         }
