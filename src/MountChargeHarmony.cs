@@ -27,7 +27,7 @@ namespace DrasticBattle
 
             [HarmonyPrefix]
             [HarmonyPatch("ChargeDamageCallback")]
-            private static Boolean ChargeDamageCallbackPrefix(ref AttackCollisionData collisionData, Blow blow, Agent attacker, Agent victim, Mission __instance)
+            private static bool ChargeDamageCallbackPrefix(ref AttackCollisionData collisionData, Blow blow, Agent attacker, Agent victim, Mission __instance)
             {
                 // Mounts with a rider do not damage allies of the rider. Invulnerable victims are
                 // skipped entirely, and the original callback never runs because the method
@@ -41,13 +41,13 @@ namespace DrasticBattle
                     // Slots 8 to 10 are ref/out parameters, so the collision data, the shield on
                     // back and the combat log must be read back from this array after the call,
                     // not from the locals.
-                    object[] instances = {
+                    object[] arguments = {
                             attacker, victim, null, 1f, MissionWeapon.Invalid, false, false, false, collisionData, null, null };
-                    MethodGetAttackCollisionResults.Invoke(__instance, instances);
+                    MethodGetAttackCollisionResults.Invoke(__instance, arguments);
 
-                    collisionData = (AttackCollisionData)instances[8];
-                    shieldOnBack = (WeaponComponentData)instances[9];
-                    combatLog = (CombatLogData)instances[10];
+                    collisionData = (AttackCollisionData)arguments[8];
+                    shieldOnBack = (WeaponComponentData)arguments[9];
+                    combatLog = (CombatLogData)arguments[10];
 
           
 
@@ -83,17 +83,14 @@ namespace DrasticBattle
                             blow.BlowFlag |= BlowFlags.KnockDown;
                         }
 
-                        GameEntity gameEntity = null;
-                        Blow b = blow; 
-                    
                         // The blow is boxed into the array. RegisterBlow receives the flags and
                         // damage set above, and the collision data and combat log are read back
                         // from slots 4 and 6.
-                        instances = new object[] { attacker, victim, gameEntity, b, collisionData, default(MissionWeapon), combatLog };
-                        MethodRegisterBlow.Invoke(__instance, instances);
+                        arguments = new object[] { attacker, victim, null, blow, collisionData, default(MissionWeapon), combatLog };
+                        MethodRegisterBlow.Invoke(__instance, arguments);
                         
-                        collisionData = (AttackCollisionData)instances[4];
-                        combatLog = (CombatLogData)instances[6];
+                        collisionData = (AttackCollisionData)arguments[4];
+                        combatLog = (CombatLogData)arguments[6];
                     }                    
                 }
                 return false;
@@ -124,26 +121,24 @@ namespace DrasticBattle
             [HarmonyPatch("ComputeBlowMagnitudeFromHorseCharge")]
             public static bool ComputeBlowMagnitudeFromHorseChargePrefix(in AttackInformation attackInformation, in AttackCollisionData acd, Vec2 attackerAgentVelocity, Vec2 victimAgentVelocity, out float baseMagnitude, out float specialMagnitude)
             {
-                Vec2 vec = attackInformation.AttackerAgentMovementDirection;
-                Vec2 vec2 = vec * Vec2.DotProduct(victimAgentVelocity, vec);
-                Vec2 vec3 = attackerAgentVelocity - vec2;
+                Vec2 chargerMovementDirection = attackInformation.AttackerAgentMovementDirection;
+                Vec2 victimVelocityAlongCharge = chargerMovementDirection * Vec2.DotProduct(victimAgentVelocity, chargerMovementDirection);
+                Vec2 closingVelocity = attackerAgentVelocity - victimVelocityAlongCharge;
 
                 Vec3 victimPosition = attackInformation.VictimAgentPosition;
-                Vec2 chargerMovementDirection = vec;
                 float dotProduct;
-                float v;
-                float num2;
-                AttackCollisionData attackCollisionData = acd;
-                dotProduct = ChargeDamageDotProduct(victimPosition, chargerMovementDirection, attackCollisionData.CollisionGlobalPosition);
+                float chargeSpeed;
+                float impact;
+                dotProduct = ChargeDamageDotProduct(victimPosition, chargerMovementDirection, acd.CollisionGlobalPosition);
 
                 // Only the attacker's speed left after removing the victim's speed along the
                 // charge direction counts. The +1 keeps a near-stationary charge from being zero;
-                // a closing speed of 4 gives v = 50.
-                v = (vec3.Length + 1f) * 10f;
-                num2 = dotProduct * v;
-                if (num2 > 100f)
-                    num2 = 100f * MathF.Sqrt(0.01f * num2);
-                baseMagnitude = num2 * attackInformation.AttackerAgentMountChargeDamageProperty;
+                // a closing speed of 4 gives chargeSpeed = 50.
+                chargeSpeed = (closingVelocity.Length + 1f) * 10f;
+                impact = dotProduct * chargeSpeed;
+                if (impact > 100f)
+                    impact = 100f * MathF.Sqrt(0.01f * impact);
+                baseMagnitude = impact * attackInformation.AttackerAgentMountChargeDamageProperty;
                 specialMagnitude = baseMagnitude;
 
                 return false;
@@ -151,12 +146,12 @@ namespace DrasticBattle
 
             private static float ChargeDamageDotProduct(Vec3 victimPosition, Vec2 chargerMovementDirection, Vec3 collisionPoint)
             {
-                Vec2 vec = victimPosition.AsVec2 - collisionPoint.AsVec2;
-                float num = Vec2.DotProduct(vec, chargerMovementDirection);
+                Vec2 offset = victimPosition.AsVec2 - collisionPoint.AsVec2;
+                float projection = Vec2.DotProduct(offset, chargerMovementDirection);
                 // A collision point ahead of the victim along the charge direction (a negative dot
                 // product) yields zero, so such a contact deals no magnitude at all. The square
                 // root damps distance: an offset product of 4 gives 2.
-                float result = num > 0f ? MathF.Sqrt(num) : 0f;
+                float result = projection > 0f ? MathF.Sqrt(projection) : 0f;
                 return result;
             }
         }
@@ -180,7 +175,7 @@ namespace DrasticBattle
         {
             [HarmonyPostfix]
             [HarmonyPatch("SpawnAgent")]
-            public static Agent SetAgentFlagsPostfix(Agent __result)
+            public static Agent SpawnAgentPostfix(Agent __result)
             {
                 // Reapplying the current flags routes them through the SetAgentFlags prefix, so
                 // newly spawned agents and their mounts receive the extra flags.
