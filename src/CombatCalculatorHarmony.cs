@@ -605,51 +605,53 @@ namespace DrasticBattle
                 public const float PostDamageMultiplierBlunt = 0.8f;
                 public static float ComputeDamage(BoneBodyPartType bodyPart, ArmorComponent.ArmorMaterialTypes material, WeaponClass weaponType, DamageTypes damageType, float magnitude, float armorEffectiveness, float absorbedDamageRatio, out float bleedDamage)
                 {
-                    float num;
-                    float num2;
-                    float num3;
+                    float bluntExponent;
+                    float pierceExponent;
+                    float cutExponent;
                     switch (material)
                     {
                         case ArmorComponent.ArmorMaterialTypes.Cloth:
-                            num = 0.6f;
-                            num2 = 0.8f;
-                            num3 = num2;
+                            bluntExponent = MaterialClothAgainstBlunt;
+                            pierceExponent = MaterialClothAgainstSharp;
+                            cutExponent = pierceExponent;
                             break;
                         case ArmorComponent.ArmorMaterialTypes.Leather:
-                            num = 1f;
-                            num2 = 1f;
-                            num3 = num2;
+                            bluntExponent = MaterialLeatherAgainstBlunt;
+                            pierceExponent = MaterialLeatherAgainstSharp;
+                            cutExponent = pierceExponent;
                             break;
                         case ArmorComponent.ArmorMaterialTypes.Chainmail:
-                            num = 0.6f;
-                            num2 = 1.4f;
-                            num3 = num2;
+                            bluntExponent = MaterialChainmailAgainstBlunt;
+                            pierceExponent = MaterialChainmailAgainstSharp;
+                            cutExponent = pierceExponent;
                             break;
                         case ArmorComponent.ArmorMaterialTypes.Plate:
-                            num = 1.4f;
-                            num2 = 1.4f;
-                            num3 = num2;
+                            bluntExponent = MaterialPlateAgainstBlunt;
+                            pierceExponent = MaterialPlateAgainstSharp;
+                            cutExponent = pierceExponent;
                             break;
                         // Unknown material, including None for unarmoured or unmapped parts, gives
-                        // exponents of 0, so num8^0 = 1 and the full magnitude passes before the
-                        // flat armour subtraction.
+                        // exponents of 0, so passRatio^0 = 1 and the full magnitude passes before
+                        // the flat armour subtraction.
                         default:
-                            num3 = 0f;
-                            num2 = 0f;
-                            num = 0f;
+                            cutExponent = 0f;
+                            pierceExponent = 0f;
+                            bluntExponent = 0f;
                             break;
                     }
-                    float num4 = 0.12f * armorEffectiveness;
-                    float num5 = 0.1f * magnitude;
-                    // num6 = 10/magnitude; a magnitude of zero makes this infinite and the result
-                    // NaN, and (int)Math.Ceiling of NaN gives an undefined value before the clamp.
-                    float num6 = 1f / num5;
-                    // num8 is the positive root of x^2 + 2*num7*x - num6 = 0. Example: magnitude
-                    // 20, armour 25 gives num5 = 2, num6 = 0.5, num7 = (3 + 1 - 2) * 0.25 = 0.5,
-                    // num8 = sqrt(0.75) - 0.5 ≈ 0.366. It falls as armour rises and feeds the
-                    // material exponents in BluntMixedDamage.
-                    float num7 = (num4 + 1f - num5) * (0.5f * num6);
-                    float num8 = (float)Math.Sqrt(num6 + num7 * num7) - num7;
+                    float armorAbsorb = ArmorAbsorbMainFactor * armorEffectiveness;
+                    float penetration = ArmorPenetrateFactor * magnitude;
+                    // inversePenetration = 10/magnitude; a magnitude of zero makes this infinite
+                    // and the result NaN, and (int)Math.Ceiling of NaN gives an undefined value
+                    // before the clamp.
+                    float inversePenetration = 1f / penetration;
+                    // passRatio is the positive root of the quadratic
+                    // x^2 + 2*halfCoefficient*x - inversePenetration = 0. Example: magnitude 20,
+                    // armour 25 gives penetration = 2, inversePenetration = 0.5, halfCoefficient =
+                    // (3 + 1 - 2) * 0.25 = 0.5, passRatio = sqrt(0.75) - 0.5 ≈ 0.366. It falls as
+                    // armour rises and feeds the material exponents in BluntMixedDamage.
+                    float halfCoefficient = (armorAbsorb + 1f - penetration) * (0.5f * inversePenetration);
+                    float passRatio = (float)Math.Sqrt(inversePenetration + halfCoefficient * halfCoefficient) - halfCoefficient;
                     float result;
                     // The first factor is the blunt share of a cut and the second the blunt share
                     // of a pierce; axes and maces carry half their damage as blunt for both.
@@ -659,7 +661,7 @@ namespace DrasticBattle
                         case WeaponClass.TwoHandedAxe:
                         case WeaponClass.Mace:
                         case WeaponClass.TwoHandedMace:
-                            result = BluntMixedDamage(0.5f, 0.5f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            result = BluntMixedDamage(0.5f, 0.5f, magnitude, passRatio, bodyPart, damageType, armorEffectiveness, cutExponent, pierceExponent, bluntExponent, out bleedDamage);
                             break;
                         case WeaponClass.Dagger:
                         case WeaponClass.OneHandedSword:
@@ -669,10 +671,10 @@ namespace DrasticBattle
                         case WeaponClass.TwoHandedPolearm:
                         case WeaponClass.LowGripPolearm:
                         case WeaponClass.Javelin:
-                            result = BluntMixedDamage(0.3f, 0.5f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            result = BluntMixedDamage(0.3f, 0.5f, magnitude, passRatio, bodyPart, damageType, armorEffectiveness, cutExponent, pierceExponent, bluntExponent, out bleedDamage);
                             break;
                         default:
-                            result = BluntMixedDamage(0.3f, 0.3f, magnitude, num8, bodyPart, damageType, armorEffectiveness, num3, num2, num, out bleedDamage);
+                            result = BluntMixedDamage(0.3f, 0.3f, magnitude, passRatio, bodyPart, damageType, armorEffectiveness, cutExponent, pierceExponent, bluntExponent, out bleedDamage);
                             break;
                     }
                     bleedDamage *= absorbedDamageRatio;
@@ -680,41 +682,41 @@ namespace DrasticBattle
                 }
 
                 /// <summary>
-                /// be, ce and pe are the blunt, cut and pierce exponents on num3 (less than 1), so
-                /// larger exponents mean that material resists that damage type more. Only the
-                /// sharp part loses flat armour: 0.6 per point for cut, 0.4 for pierce, none for
-                /// blunt.
+                /// be, ce and pe are the blunt, cut and pierce exponents on passRatio, which is
+                /// less than 1, so larger exponents mean that material resists that damage type
+                /// more. Only the sharp part loses flat armour: 0.6 per point for cut, 0.4 for
+                /// pierce, none for blunt.
                 /// </summary>
-                private static float BluntMixedDamage(float bfc, float bfp, float magnitude, float num3, BoneBodyPartType bodyPart, DamageTypes damageType, float armorEffectiveness, float ce, float pe, float be, out float bleedDamage)
+                private static float BluntMixedDamage(float bfc, float bfp, float magnitude, float passRatio, BoneBodyPartType bodyPart, DamageTypes damageType, float armorEffectiveness, float ce, float pe, float be, out float bleedDamage)
                 {
                     // The blunt component never subtracts flat armour (factor 0) and is scaled by
                     // 0.8.
-                    float num = Math.Max(0f, (float)Math.Pow(num3, be) * magnitude - armorEffectiveness * 0f) * 0.8f;
+                    float bluntDamage = Math.Max(0f, (float)Math.Pow(passRatio, be) * magnitude - armorEffectiveness * ArmorThresholdFactorBlunt) * PostDamageMultiplierBlunt;
                     bleedDamage = 0f;
                     float result;
                     switch (damageType)
                     {
                         case DamageTypes.Cut:
                             {
-                                // Example: bfc 0.5, magnitude 20, num3 0.366, leather (ce 1),
+                                // Example: bfc 0.5, magnitude 20, passRatio 0.366, leather (ce 1),
                                 // armour 25 gives 0.5 * max(0, 7.32 - 15) = 0, so only the blunt
                                 // share hurts.
-                                float num2 = (1f - bfc) * Math.Max(0f, (float)Math.Pow(num3, ce) * magnitude - armorEffectiveness * 0.6f);
+                                float sharpDamage = (1f - bfc) * Math.Max(0f, (float)Math.Pow(passRatio, ce) * magnitude - armorEffectiveness * ArmorThresholdFactorCut);
                                 // The sharp part of a cut is doubled here and also returned
                                 // unscaled as bleed.
-                                result = num * bfc + num2 * 2f;
-                                bleedDamage = num2;
+                                result = bluntDamage * bfc + sharpDamage * PostDamageMultiplierCut;
+                                bleedDamage = sharpDamage;
                                 break;
                             }
                         case DamageTypes.Pierce:
                             {
-                                float num2 = (1f - bfp) * Math.Max(0f, (float)Math.Pow(num3, pe) * magnitude - armorEffectiveness * 0.4f);
-                                result = num * bfp + num2 * 1f;
-                                bleedDamage = num2;
+                                float sharpDamage = (1f - bfp) * Math.Max(0f, (float)Math.Pow(passRatio, pe) * magnitude - armorEffectiveness * ArmorThresholdFactorPierce);
+                                result = bluntDamage * bfp + sharpDamage * PostDamageMultiplierPierce;
+                                bleedDamage = sharpDamage;
                                 break;
                             }
                         case DamageTypes.Blunt:
-                            result = num;
+                            result = bluntDamage;
                             break;
                         default:
                             result = 0f;
