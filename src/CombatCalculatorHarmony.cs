@@ -57,24 +57,24 @@ namespace DrasticBattle
                     return false;
                 }
                 Vec3 weaponBlowDir = acd.WeaponBlowDir;
-                Vec2 v = attackerVelocity - victimVelocity;
-                // Normalize returns the relative speed and makes v a unit vector; num2 then
-                // measures how well the blow direction lines up with the movement.
-                float num = v.Normalize();
-                float num2 = Vec2.DotProduct(weaponBlowDir.AsVec2, v);
+                Vec2 relativeVelocity = attackerVelocity - victimVelocity;
+                // Normalize returns the relative speed and makes relativeVelocity a unit vector;
+                // alignment then measures how well the blow direction lines up with the movement.
+                float relativeSpeed = relativeVelocity.Normalize();
+                float alignment = Vec2.DotProduct(weaponBlowDir.AsVec2, relativeVelocity);
                 // Positive alignment gets +0.2 but is capped at 1, so moving into the blow counts
                 // at least 20 percent more, up to full speed. Negative alignment is left as is and
                 // subtracts.
-                if (num2 > 0f)
+                if (alignment > 0f)
                 {
-                    num2 += 0.2f;
-                    num2 = MathF.Min(num2, 1f);
+                    alignment += 0.2f;
+                    alignment = MathF.Min(alignment, 1f);
                 }
-                float num3 = num * num2;
+                float speedAlongBlow = relativeSpeed * alignment;
                 if (weapon.IsEmpty)
                 {
-                    float num4 = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
-                    baseMagnitude = num4 * momentumRemaining * ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.FistFightDamageMultiplier);
+                    float progressEffect = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
+                    baseMagnitude = progressEffect * momentumRemaining * ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.FistFightDamageMultiplier);
                     specialMagnitude = baseMagnitude;
                     return false;
                 }
@@ -83,7 +83,7 @@ namespace DrasticBattle
                 float realWeaponLength = currentUsageItem.GetRealWeaponLength() + weaponSideSegmentLength;
                 // Impact point as a share of the real length plus the hand offset, clamped below
                 // at -0.2, so points behind the grip give a small negative share.
-                float num5 = MBMath.ClampFloat(acd.CollisionDistanceOnWeapon, -0.2f, realWeaponLength) / realWeaponLength;
+                float impactPointAsPercent = MBMath.ClampFloat(acd.CollisionDistanceOnWeapon, -0.2f, realWeaponLength) / realWeaponLength;
                 BasicCharacterObject attackerAgentCharacter = attackInformation.AttackerAgentCharacter;
                 bool doesAttackerHaveMountAgent = attackInformation.DoesAttackerHaveMountAgent;
                 if (attackerIsDoingPassiveAttack)
@@ -97,22 +97,21 @@ namespace DrasticBattle
                     }
                     else
                     {
-                        baseMagnitude = CombatStatCalculator.CalculateBaseBlowMagnitudeForPassiveUsage(weapon.Item.Weight, num3);
+                        baseMagnitude = CombatStatCalculator.CalculateBaseBlowMagnitudeForPassiveUsage(weapon.Item.Weight, speedAlongBlow);
                     }
                     baseMagnitude = MissionGameModels.Current.AgentApplyDamageModel.CalculatePassiveAttackDamage(attackerAgentCharacter, in acd, baseMagnitude);
                 }
                 else
                 {
-                    float num4 = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
-                    float num6 = num4;
-                    baseMagnitude = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, num6, num5, num3, doesAttackerHaveMountAgent);
+                    float progressEffect = (float)MethodSpeedGraphFunction.Invoke(null, new object[] { acd.AttackProgress, strikeType, attackDirection });
+                    baseMagnitude = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, progressEffect, impactPointAsPercent, speedAlongBlow, doesAttackerHaveMountAgent);
                     // Speed bonus is only worked out for a positive magnitude past 0.7 of the
                     // speed graph; the second call with zero speed is the baseline. Example: 30
                     // with speed and 25 without gives 0.2, shown as 20 percent.
-                    if (baseMagnitude >= 0f && num6 > 0.7f)
+                    if (baseMagnitude >= 0f && progressEffect > 0.7f)
                     {
-                        float num7 = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, num6, num5, 0f, doesAttackerHaveMountAgent);
-                        movementSpeedDamageModifier = ComputeSpeedBonus(baseMagnitude, num7);
+                        float baseMagnitudeWithoutSpeedBonus = MissionCombatMechanicsHelper.CalculateBaseMeleeBlowMagnitude(in attackInformation, in weapon, strikeType, progressEffect, impactPointAsPercent, 0f, doesAttackerHaveMountAgent);
+                        movementSpeedDamageModifier = ComputeSpeedBonus(baseMagnitude, baseMagnitudeWithoutSpeedBonus);
                         speedBonusInt = MathF.Round(100f * movementSpeedDamageModifier);
                         speedBonusInt = MBMath.ClampInt(speedBonusInt, -1000, 1000);
                     }
@@ -159,11 +158,11 @@ namespace DrasticBattle
 
             private static float ConvertBaseAttackMagnitude(WeaponComponentData weapon, StrikeType strikeType, float baseMagnitude)
             {
-                float num = ((strikeType == StrikeType.Thrust) ? weapon.ThrustDamageFactor : weapon.SwingDamageFactor);
+                float damageFactor = ((strikeType == StrikeType.Thrust) ? weapon.ThrustDamageFactor : weapon.SwingDamageFactor);
                 // Damage factors up to 2 are used as is; above 2 they grow as ln(f-1)+2, so 3
                 // becomes about 2.69 instead of 3. The curve meets the linear part at 2.
-                float num2 = ((!(num <= 2f)) ? (MathF.Log(num - 1f) + 2f) : num);
-                return baseMagnitude * num2;
+                float effectiveFactor = ((damageFactor <= 2f) ? damageFactor : (MathF.Log(damageFactor - 1f) + 2f));
+                return baseMagnitude * effectiveFactor;
             }
 
             [HarmonyPrefix]
@@ -179,23 +178,23 @@ namespace DrasticBattle
             {
                 BasicCharacterObject attackerAgentCharacter = attackInformation.AttackerAgentCharacter;
                 BasicCharacterObject attackerCaptainCharacter = attackInformation.AttackerCaptainCharacter;
-                float num;
+                float speed;
                 if (!attackInformation.IsVictimAgentNull)
                 {
                     // Speed is taken relative to the victim, so a missile hitting a target that
                     // moves away from it strikes slower.
-                    num = (victimVelocity.ToVec3() - acd.MissileVelocity).Length;
+                    speed = (victimVelocity.ToVec3() - acd.MissileVelocity).Length;
                 }
                 else
                 {
-                    num = acd.MissileVelocity.Length;
+                    speed = acd.MissileVelocity.Length;
                 }
-                baseMagnitude = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateStrikeMagnitudeForMissile(attackerAgentCharacter, attackerCaptainCharacter, acd.MissileTotalDamage, num, acd.MissileStartingBaseSpeed, weapon.CurrentUsageItem);
+                baseMagnitude = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateStrikeMagnitudeForMissile(attackerAgentCharacter, attackerCaptainCharacter, acd.MissileTotalDamage, speed, acd.MissileStartingBaseSpeed, weapon.CurrentUsageItem);
 
                 // Faster missiles get a bonus of sqrt(1 + 0.015*speed); at 60 it is sqrt(1.9) ≈
                 // 1.38.
-                float num2 = MathF.Sqrt(num * 0.015f + 1f);
-                baseMagnitude *= momentumRemaining * num2;
+                float speedBonus = MathF.Sqrt(speed * 0.015f + 1f);
+                baseMagnitude *= momentumRemaining * speedBonus;
                 if (attackInformation.AttackerAgent != null)
                 {
                     float weaponDamageMultiplier = MissionGameModels.Current.AgentStatCalculateModel.GetWeaponDamageMultiplier(attackInformation.AttackerAgent, weapon.CurrentUsageItem);
