@@ -232,17 +232,17 @@ namespace DrasticBattle
                 BasicCharacterObject attackerCaptainCharacter = attackInformation.AttackerCaptainCharacter;
                 BasicCharacterObject victimAgentCharacter = attackInformation.VictimAgentCharacter;
                 BasicCharacterObject victimCaptainCharacter = attackInformation.VictimCaptainCharacter;
-                float num = 0f;
+                float adjustedArmor = 0f;
                 // Fall damage keeps armour at zero and skips the strike model's armour adjustment.
                 if (!isFallDamage)
                 {
-                    num = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateAdjustedArmorForBlow(armorAmount, attackerAgentCharacter, attackerCaptainCharacter, victimAgentCharacter, victimCaptainCharacter, attackerWeapon);
+                    adjustedArmor = Game.Current.BasicModels.StrikeMagnitudeModel.CalculateAdjustedArmorForBlow(armorAmount, attackerAgentCharacter, attackerCaptainCharacter, victimAgentCharacter, victimCaptainCharacter, attackerWeapon);
                 }
                 if (collidedWithShieldOnBack && shieldOnBack != null)
                 {
                     // A hit landing on a shield worn on the back counts as 10 extra points of
                     // armour.
-                    num += 10f;
+                    adjustedArmor += 10f;
                 }
                 BoneBodyPartType victimHitBodyPart = attackCollisionData.VictimHitBodyPart;
                 // Reads the victim's equipment from the static set by the
@@ -250,26 +250,25 @@ namespace DrasticBattle
                 // run for the current collision and throws if no victim was recorded.
                 ArmorComponent.ArmorMaterialTypes armorMaterialForBodyPart = GetArmorMaterialForBodyPart(victimHitBodyPart, attackInformation.IsVictimAgentMount, MissionPatch.victimOfGetAttackCollisionResults.SpawnEquipment);
                 WeaponClass weaponClass = ((attackerWeapon != null) ? attackerWeapon.WeaponClass : WeaponClass.Undefined);
-                float absorbedDamageRatio = victimAgentAbsorbedDamageRatio;
-                // absorbedDamageRatio scales both the damage and the bleed amount; the bleed
-                // output is discarded here.
-                float num2 = MissionCombatMechanicsHelperPatch.DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, num, absorbedDamageRatio, out var bleedDamage);
-                float num3 = 1f;
+                // victimAgentAbsorbedDamageRatio scales both the damage and the bleed amount; the
+                // bleed output is discarded here.
+                float damage = DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, adjustedArmor, victimAgentAbsorbedDamageRatio, out var bleedDamage);
+                float damageMultiplier = 1f;
                 // Bone and difficulty multipliers are skipped for shield blocks and fall damage,
                 // so those hits use the raw armour-formula value.
                 if (!attackBlockedWithShield && !isFallDamage)
                 {
-                    num3 *= damageMultiplierOfBone;
-                    num3 *= combatDifficultyMultiplier;
+                    damageMultiplier *= damageMultiplierOfBone;
+                    damageMultiplier *= combatDifficultyMultiplier;
                 }
-                num2 *= num3;
+                damage *= damageMultiplier;
 
-                inflictedDamage = MBMath.ClampInt((int)Math.Ceiling(num2), 0, 2000);
+                inflictedDamage = MBMath.ClampInt((int)Math.Ceiling(damage), 0, 2000);
                 // Recomputes the damage with zero armour so the difference is what armour soaked
                 // up; both values are rounded up and clamped to 0..2000 before subtracting, and
                 // the clamp can shrink or zero that difference.
-                int num4 = MBMath.ClampInt((int)Math.Ceiling(MissionCombatMechanicsHelperPatch.DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, 0f, absorbedDamageRatio, out bleedDamage) * num3), 0, 2000);
-                absorbedByArmor = num4 - inflictedDamage;
+                int damageWithoutArmor = MBMath.ClampInt((int)Math.Ceiling(DamageCalculator.ComputeDamage(victimHitBodyPart, armorMaterialForBodyPart, weaponClass, damageType, magnitude, 0f, victimAgentAbsorbedDamageRatio, out bleedDamage) * damageMultiplier), 0, 2000);
+                absorbedByArmor = damageWithoutArmor - inflictedDamage;
                 return false;
             }
 
@@ -288,12 +287,12 @@ namespace DrasticBattle
                 if (victimShield.CurrentUsageItem.WeaponFlags.HasAnyFlag(WeaponFlags.CanBlockRanged) && attackInformation.CanGiveDamageToAgentShield)
                 {
                     DamageTypes damageType = (DamageTypes)attackCollisionData.DamageType;
-                    int getModifiedArmorForCurrentUsage = victimShield.GetGetModifiedArmorForCurrentUsage();
+                    int shieldArmor = victimShield.GetGetModifiedArmorForCurrentUsage();
                     float absorbedDamageRatio = 1f;
                     WeaponClass weaponClass = ((attackerWeapon != null) ? attackerWeapon.WeaponClass : WeaponClass.Undefined);
                     // Shield damage uses the leather curve with the shield's armour value and no
                     // bleed; body part None only affects the bleed, which is ignored.
-                    float num = DamageCalculator.ComputeDamage(BoneBodyPartType.None, ArmorComponent.ArmorMaterialTypes.Leather, weaponClass, damageType, blowMagnitude, getModifiedArmorForCurrentUsage, absorbedDamageRatio, out var bleedDamage);
+                    float damage = DamageCalculator.ComputeDamage(BoneBodyPartType.None, ArmorComponent.ArmorMaterialTypes.Leather, weaponClass, damageType, blowMagnitude, shieldArmor, absorbedDamageRatio, out var bleedDamage);
 
                     // Missile path reads attackerWeapon without a null check, unlike the class
                     // lookup above, so it expects a weapon for every missile.
@@ -301,53 +300,53 @@ namespace DrasticBattle
                     {
                         if (attackerWeapon.WeaponClass == WeaponClass.Javelin)  
                         {
-                            num *= 0.25f;
+                            damage *= 0.25f;
                         }
                         else if (attackerWeapon.WeaponClass == WeaponClass.ThrowingAxe)
                         {
-                            num *= 0.5f;
+                            damage *= 0.5f;
                         }
                         else if (attackerWeapon.WeaponFlags.HasAnyFlag(WeaponFlags.CanPenetrateShield))
                         {
-                            num *= 0.5f;
+                            damage *= 0.5f;
                         }
                         else
                         {
-                            num *= 0.1f;
+                            damage *= 0.1f;
                         }
                     }
                     else
                     {
-                        // Raw values 1 and 2 are cast the same way as DamageType above; both halve
-                        // the melee shield damage, other types keep it whole.
-                        if (attackCollisionData.DamageType == 1)
+                        // Pierce and blunt both halve the melee shield damage, other types keep it
+                        // whole.
+                        if (damageType == DamageTypes.Pierce)
                         {
-                            num *= 0.5f;
+                            damage *= 0.5f;
                         }
-                        else if (attackCollisionData.DamageType == 2)
+                        else if (damageType == DamageTypes.Blunt)
                         {
-                            num *= 0.5f;
+                            damage *= 0.5f;
                         }
                     }
                     if (attackerWeapon != null && attackerWeapon.WeaponFlags.HasAnyFlag(WeaponFlags.BonusAgainstShield))
                     {
-                        num *= 2f;
+                        damage *= 2f;
                     }
                     // Stance and side multipliers and the damage model only run for positive
                     // damage; otherwise the result stays 0.
-                    if (num > 0f)
+                    if (damage > 0f)
                     {
                         if (!attackInformation.IsVictimAgentLeftStance)
                         {
-                            num *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldRightStanceBlockDamageMultiplier);
+                            damage *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldRightStanceBlockDamageMultiplier);
                         }
                         if (attackCollisionData.CorrectSideShieldBlock)
                         {
-                            num *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldCorrectSideBlockDamageMultiplier);
+                            damage *= ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.ShieldCorrectSideBlockDamageMultiplier);
                         }
-                        num = MissionGameModels.Current.AgentApplyDamageModel.CalculateShieldDamage(in attackInformation, num);
+                        damage = MissionGameModels.Current.AgentApplyDamageModel.CalculateShieldDamage(in attackInformation, damage);
                         // Truncates toward zero, so shield damage below 1 is dropped.
-                        inflictedDamage = (int)num;
+                        inflictedDamage = (int)damage;
                     }
                 }
                 return false;
@@ -366,34 +365,34 @@ namespace DrasticBattle
                 __result = false;
                 // Only a victim left with at least 1 health can shrug off; otherwise the result
                 // stays false.
-                if (victimAgent.Health - (float)collisionData.InflictedDamage >= 1f)
+                if (victimAgent.Health - collisionData.InflictedDamage >= 1f)
                 {
                     ManagedParametersEnum managedParameterType = ((blow.DamageType == DamageTypes.Cut) ? ManagedParametersEnum.DamageInterruptAttackThresholdCut : ((blow.DamageType == DamageTypes.Pierce) ? ManagedParametersEnum.DamageInterruptAttackThresholdPierce : ManagedParametersEnum.DamageInterruptAttackThresholdBlunt));
 
                     float multiplier = MissionGameModels.Current.AgentApplyDamageModel.CalculateStaggerThresholdMultiplier(victimAgent);
-                    float managedParameter = ManagedParameters.Instance.GetManagedParameter(managedParameterType) * multiplier;
+                    float threshold = ManagedParameters.Instance.GetManagedParameter(managedParameterType) * multiplier;
 
                     MPPerkObject.MPPerkHandler perkHandler = MPPerkObject.GetPerkHandler(victimAgent);
 
                     // A positive perk threshold replaces the managed value and its stagger
                     // multiplier entirely; it is still doubled below.
-                    float? num = ((perkHandler != null) ? new float?(perkHandler.GetDamageInterruptionThreshold()) : null);
-                    if (num.HasValue && num.Value > 0f)
+                    float? perkThreshold = ((perkHandler != null) ? new float?(perkHandler.GetDamageInterruptionThreshold()) : null);
+                    if (perkThreshold.HasValue && perkThreshold.Value > 0f)
                     {
-                        managedParameter = num.Value;
+                        threshold = perkThreshold.Value;
                     }
 
-                    managedParameter *= 2;
+                    threshold *= 2;
 
-                    float inflicted = RegularMagnitude(in collisionData);
+                    float magnitude = RegularMagnitude(in collisionData);
 
                     // Low thresholds shrug off randomly: the roll lies between the threshold and
                     // 20, and the blow is shrugged off when its magnitude is at or below it. From
                     // 20 up the check is deterministic.
-                    if (managedParameter < 20)
-                        __result = LinearGuess(inflicted, managedParameter, 20, true);
+                    if (threshold < 20)
+                        __result = LinearGuess(magnitude, threshold, 20, true);
                     else
-                        __result = inflicted <= managedParameter;
+                        __result = magnitude <= threshold;
                 }
                 // Horse charges never allow a shrug-off, whatever was decided above.
                 if (collisionData.IsHorseCharge)
@@ -415,7 +414,7 @@ namespace DrasticBattle
             {
                 // Adds a chance on top of the game's decision, never removes one: magnitude 18 or
                 // less never knocks back by this roll, 30 or more always does, linear between.
-                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 18, 30, false)); 
+                __result = (__result || LinearGuess(RegularMagnitude(in collisionData), 18, 30, false)); 
             }
 
             [HarmonyPostfix]
@@ -436,7 +435,7 @@ namespace DrasticBattle
                 // Each Athletics point raises the range by 0.05 and 0.1. Example: Athletics 100
                 // gives a 35..50 range, so a 40-magnitude blow knocks down about a third of the
                 // time.
-                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 30 + athletics * 0.05f, 40 + athletics * 0.1f, false)); 
+                __result = (__result || LinearGuess(RegularMagnitude(in collisionData), 30 + athletics * 0.05f, 40 + athletics * 0.1f, false)); 
 
             }
 
@@ -459,7 +458,7 @@ namespace DrasticBattle
 
                 // Same scale as knockdown, with Riding instead of Athletics; 100 Riding makes the
                 // range 35..50.
-                __result = ((bool)__result || LinearGuess(RegularMagnitude(in collisionData), 30 + riding * 0.05f, 40 + riding * 0.1f, false)); 
+                __result = (__result || LinearGuess(RegularMagnitude(in collisionData), 30 + riding * 0.05f, 40 + riding * 0.1f, false)); 
             }
 
             /// <summary>
@@ -468,11 +467,11 @@ namespace DrasticBattle
             /// </summary>
             private static float RegularMagnitude(in AttackCollisionData collisionData)
             {
-                float inflicted = collisionData.BaseMagnitude;
-                if (collisionData.IsMissile) inflicted *= 0.333f; // divide by 3
-                if (collisionData.IsHorseCharge) inflicted *= 4;
+                float magnitude = collisionData.BaseMagnitude;
+                if (collisionData.IsMissile) magnitude *= 0.333f; // divide by 3
+                if (collisionData.IsHorseCharge) magnitude *= 4;
 
-                return inflicted;
+                return magnitude;
             }
 
             /// <summary>
@@ -536,33 +535,33 @@ namespace DrasticBattle
                     // value; if only one is worn, that one is used.
                     if (equipmentIndex == EquipmentIndex.Cape)
                     {
-                        EquipmentElement equipmentElement = equipment[EquipmentIndex.Body];
-                        EquipmentElement equipmentElement2 = equipment[equipmentIndex];
-                        if (equipmentElement.Item == null)
+                        EquipmentElement bodyElement = equipment[EquipmentIndex.Body];
+                        EquipmentElement capeElement = equipment[equipmentIndex];
+                        if (bodyElement.Item == null)
                         {
-                            if (equipmentElement2.Item != null)
+                            if (capeElement.Item != null)
                             {
                                 // Assumes every item in these slots has an ArmorComponent.
-                                armorMaterialTypes = equipmentElement2.Item.ArmorComponent.MaterialType;
+                                armorMaterialTypes = capeElement.Item.ArmorComponent.MaterialType;
                             }
                         }
-                        else if (equipmentElement2.Item == null)
+                        else if (capeElement.Item == null)
                         {
-                            armorMaterialTypes = equipmentElement.Item.ArmorComponent.MaterialType;
+                            armorMaterialTypes = bodyElement.Item.ArmorComponent.MaterialType;
                         }
                         else
                         {
-                            int materialType = (int)equipmentElement.Item.ArmorComponent.MaterialType;
-                            int materialType2 = (int)equipmentElement2.Item.ArmorComponent.MaterialType;
-                            armorMaterialTypes = (ArmorComponent.ArmorMaterialTypes)((materialType > materialType2) ? materialType : materialType2);
+                            int bodyMaterial = (int)bodyElement.Item.ArmorComponent.MaterialType;
+                            int capeMaterial = (int)capeElement.Item.ArmorComponent.MaterialType;
+                            armorMaterialTypes = (ArmorComponent.ArmorMaterialTypes)((bodyMaterial > capeMaterial) ? bodyMaterial : capeMaterial);
                         }
                     }
                     else
                     {
-                        EquipmentElement equipmentElement3 = equipment[equipmentIndex];
-                        if (equipmentElement3.Item != null)
+                        EquipmentElement equipmentElement = equipment[equipmentIndex];
+                        if (equipmentElement.Item != null)
                         {
-                            armorMaterialTypes = equipmentElement3.Item.ArmorComponent.MaterialType;
+                            armorMaterialTypes = equipmentElement.Item.ArmorComponent.MaterialType;
                         }
                     }
                 }
@@ -735,7 +734,7 @@ namespace DrasticBattle
 
             public static void Init(Harmony harmony)
             {
-                var prefix = new HarmonyMethod(typeof(CombatCalculatorHarmony.MissionPatch).GetMethod(nameof(GetAttackCollisionResultsPrefix),
+                var prefix = new HarmonyMethod(typeof(MissionPatch).GetMethod(nameof(GetAttackCollisionResultsPrefix),
                                                         BindingFlags.NonPublic | BindingFlags.Static));
                 harmony.Patch(
                     original: typeof(Mission).GetMethod("GetAttackCollisionResults", BindingFlags.NonPublic | BindingFlags.Instance),
