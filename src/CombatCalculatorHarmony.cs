@@ -780,22 +780,22 @@ namespace DrasticBattle
                 float shape = 0.5f + 1f / (2f + momentum * 0.5f);
                 swingSpeed *= shape;
                 float localDistance = weaponLength * impactPointAsPercent - weaponCoM;
-                float num2 = swingSpeed * (0.5f + weaponCoM) + extraLinearSpeed;
-                float num3 = 0.5f * weaponWeight * num2 * num2;
-                float num4 = 0.5f * weaponInertia * swingSpeed * swingSpeed;
-                float num5 = num3 + num4;
+                float linearSpeed = swingSpeed * (0.5f + weaponCoM) + extraLinearSpeed;
+                float linearEnergy = 0.5f * weaponWeight * linearSpeed * linearSpeed;
+                float rotationalEnergy = 0.5f * weaponInertia * swingSpeed * swingSpeed;
+                float energyBefore = linearEnergy + rotationalEnergy;
                 // Impulse exchanged with an immovable target at the hit point; the damage is the
-                // kinetic energy lost, num5 - num11. A weaponInertia of zero makes this and num8
-                // divide by zero.
-                float num6 = (num2 + swingSpeed * localDistance) / (1f / weaponWeight + localDistance * localDistance / weaponInertia);
-                float num7 = num2 - num6 / weaponWeight;
-                float num8 = swingSpeed - num6 * localDistance / weaponInertia;
-                float num9 = 0.5f * weaponWeight * num7 * num7;
-                float num10 = 0.5f * weaponInertia * num8 * num8;
-                float num11 = num9 + num10;
+                // kinetic energy lost, energyBefore - energyAfter. A weaponInertia of zero makes
+                // this and swingSpeedAfter divide by zero.
+                float impulse = (linearSpeed + swingSpeed * localDistance) / (1f / weaponWeight + localDistance * localDistance / weaponInertia);
+                float linearSpeedAfter = linearSpeed - impulse / weaponWeight;
+                float swingSpeedAfter = swingSpeed - impulse * localDistance / weaponInertia;
+                float linearEnergyAfter = 0.5f * weaponWeight * linearSpeedAfter * linearSpeedAfter;
+                float rotationalEnergyAfter = 0.5f * weaponInertia * swingSpeedAfter * swingSpeedAfter;
+                float energyAfter = linearEnergyAfter + rotationalEnergyAfter;
                 // The +0.5 gives a small floor before the 0.067 scale.
-                float num12 = num5 - num11 + 0.5f;
-                __result = 0.067f * num12;
+                float energyLost = energyBefore - energyAfter + 0.5f;
+                __result = 0.067f * energyLost;
                 return false;
             }
 
@@ -803,9 +803,9 @@ namespace DrasticBattle
             [HarmonyPatch(nameof(CombatStatCalculator.CalculateStrikeMagnitudeForThrust))]
             private static bool CalculateStrikeMagnitudeForThrustPrefix(float thrustWeaponSpeed, float weaponWeight, float extraLinearSpeed, bool isThrown, ref float __result)
             {
-                float num = thrustWeaponSpeed + extraLinearSpeed;
+                float speed = thrustWeaponSpeed + extraLinearSpeed;
                 // A relative speed of zero or below gives no thrust magnitude, held or thrown.
-                if (num > 0f)
+                if (speed > 0f)
                 {
                     if (!isThrown)  // lance or thrusting sword
                     {
@@ -813,17 +813,17 @@ namespace DrasticBattle
                         // 30/(v+6) term lifts slow thrusts. Example: v 4 gives an effective speed
                         // of 7.
                         weaponWeight += 2.5f;
-                        float num2 = num + 30f / (num + 6f);
-                        float num3 = 0.5f * weaponWeight * num2 * num2;
-                        __result = 0.125f * num3;
+                        float effectiveSpeed = speed + 30f / (speed + 6f);
+                        float energy = 0.5f * weaponWeight * effectiveSpeed * effectiveSpeed;
+                        __result = 0.125f * energy;
                         return false;
                     }
                     else // thrown stuff
                     {
                         // Thrown weapons use plain kinetic energy with no added weight or speed
                         // bonus.
-                        float num2 = 0.5f * weaponWeight * num * num;
-                        __result = 0.125f * num2;
+                        float energy = 0.5f * weaponWeight * speed * speed;
+                        __result = 0.125f * energy;
                         return false;
                     }
                 }
